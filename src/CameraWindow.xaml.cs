@@ -140,8 +140,7 @@ namespace HipEye2
 		}
 
 		/// <summary>
-		/// Stream settings are applied by replacing the receiver; the call id is dropped, so hangup
-		/// buttons do nothing after a reconnect.
+		/// Stream settings are applied by replacing the receiver; the token and call id are kept.
 		/// </summary>
 		private void Reconnect()
 		{
@@ -152,7 +151,7 @@ namespace HipEye2
 			hipCamera = new HipCamera(ImageUpdated, this.Dispatcher, null);
 
 			// update camera stream
-			Connect(_token, null);
+			Connect(_token, _callId);
 		}
 
 		private void UpdateWindow()
@@ -413,7 +412,7 @@ namespace HipEye2
 				hipCamera = new HipCamera(ImageUpdated, this.Dispatcher, null);
 
 				// update camera stream
-				Connect(_token, null);
+				Connect(_token, _callId);
 			}
 			catch (Exception)
 			{

@@ -188,8 +188,7 @@ namespace HipEye2
 		
 		private void MainWindow_Click_About (object sender, EventArgs e)
 		{
-			HipEye.AboutBox dlg = new AboutBox();
-			dlg.ShowDialog();
+			new AboutWindow().ShowDialog();
 		}
 		
 		

@@ -156,7 +156,7 @@ namespace HipEye2
 			
 			settingsData.slotFramerate       = 3;
 			settingsData.slotResolutionX     = 160;
-			settingsData.slotResolutionY     = 160;
+			settingsData.slotResolutionY     = 120;
 		
 			settingsData.stayOnTop           = false;
 			settingsData.runOnStartup        = false;

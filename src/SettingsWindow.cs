@@ -318,8 +318,8 @@ namespace HipEye2 {
             }
             
             // Retrieve button icons from the helper class
-            System.Windows.Media.ImageSource image1 = ButtonIcons.GetIcon( ButtonIcons.ButtonIconIndex.UNLOCK_DOOR );
-            System.Windows.Media.ImageSource image2 = ButtonIcons.GetIcon( ButtonIcons.ButtonIconIndex.TOGGLE_LIGHT );
+            System.Windows.Media.ImageSource image1 = ButtonIcons.GetIcon( ButtonIcons.Unlock );
+            System.Windows.Media.ImageSource image2 = ButtonIcons.GetIcon( ButtonIcons.Light );
             
             imageUnlock1.Source= image1;
             imageUnlock2.Source = image1;

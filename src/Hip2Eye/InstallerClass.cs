@@ -49,21 +49,21 @@ namespace Hip2Eye
             {
                 // Only copies started from the installed path are stopped; other processes named
                 // HipEye2 are left running. MainModule can throw for processes this installer
-                // cannot inspect.
-                if (p.MainModule.FileName == Context.Parameters["assemblypath"])
+                // cannot inspect, and those are passed over.
+                try
                 {
-                    try
+                    if (p.MainModule.FileName == Context.Parameters["assemblypath"])
                     {
                         p.Kill();
                         // Wait so the files are no longer in use when the installer goes on.
                         p.WaitForExit();
                     }
-                    catch (Win32Exception)
-                    {
-                    }
-                    catch (InvalidOperationException)
-                    {
-                    }
+                }
+                catch (Win32Exception)
+                {
+                }
+                catch (InvalidOperationException)
+                {
                 }
             }
         }    
