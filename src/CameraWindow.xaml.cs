@@ -231,8 +231,9 @@ namespace HipEye2
 
 		private void MenuItemCopyToClipboard_Click(object sender, RoutedEventArgs e)
 		{
-			// copy image to clipboard
-			System.Windows.Clipboard.SetImage((System.Windows.Media.Imaging.BitmapSource)CameraWindow_Image.Source);
+			// copy image to clipboard; before the first frame there is none to copy
+			if (CameraWindow_Image.Source != null)
+				System.Windows.Clipboard.SetImage((System.Windows.Media.Imaging.BitmapSource)CameraWindow_Image.Source);
 		}
 
 		private void MenuItemCloseWindow_Click(object sender, RoutedEventArgs e)

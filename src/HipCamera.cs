@@ -56,7 +56,7 @@ namespace HipEye2
             {
                 Match m = _regexContentType.Match(e.Response.ContentType);
 
-                if (m != null && m.Result("${value}") == "multipart/x-mixed-replace")
+                if (m.Success && m.Result("${value}") == "multipart/x-mixed-replace")
                 {
                     // Boundary is empty when the header carries none.
                     _multipartParser = new MultipartParser(m.Result("${boundary}"));

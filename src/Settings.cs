@@ -213,10 +213,10 @@ namespace HipEye2
 			try
 			{
 				XmlSerializer xml      = new XmlSerializer  (GetType());
-				TextWriter    writer   = new StreamWriter   (path);
-				
-				xml.Serialize(writer, this);
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(path))
+				{
+					xml.Serialize(writer, this);
+				}
 			}
 			catch (Exception)
 			{

@@ -128,8 +128,9 @@ namespace HipEye2
 
         private void CopyFrom(SurveillanceLayoutData layout)
         {
-			// Data whose array does not match its stated size is ignored, leaving the grid empty.
-			if (layout._slotsSerial.Length != layout._numColumns * layout._numRows)
+			// Data without an array, or whose array does not match its stated size, is ignored,
+			// leaving the grid empty.
+			if (layout._slotsSerial == null || layout._slotsSerial.Length != layout._numColumns * layout._numRows)
 			{
 				return;
 			}
@@ -178,9 +179,10 @@ namespace HipEye2
 				SurveillanceLayoutData data = new SurveillanceLayoutData(_numColumns, _numRows, _slots);
 				
 				XmlSerializer serializer = new XmlSerializer(data.GetType());
-				TextWriter writer = new StreamWriter(path);
-				serializer.Serialize(writer, data);
-				writer.Close();
+				using (TextWriter writer = new StreamWriter(path))
+				{
+					serializer.Serialize(writer, data);
+				}
                 
             }
 			catch (Exception)

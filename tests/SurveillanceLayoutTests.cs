@@ -50,18 +50,22 @@ namespace HipEye2.Tests
 		[Fact]
 		public void DataThatDoesNotFitItsSizeIsIgnored()
 		{
-			SurveillanceLayoutData data = new SurveillanceLayoutData(2, 2, new int[2, 2]);
-			data._slotsSerial = new int[] { 1, 2, 3 };
-			using (StreamWriter writer = new StreamWriter(_path))
+			// a short array, and none at all (the file then has no SlotContents element)
+			foreach (int[] slots in new int[][] { new int[] { 1, 2, 3 }, null })
 			{
-				new XmlSerializer(typeof(SurveillanceLayoutData)).Serialize(writer, data);
+				SurveillanceLayoutData data = new SurveillanceLayoutData(2, 2, new int[2, 2]);
+				data._slotsSerial = slots;
+				using (StreamWriter writer = new StreamWriter(_path))
+				{
+					new XmlSerializer(typeof(SurveillanceLayoutData)).Serialize(writer, data);
+				}
+
+				SurveillanceLayout loaded = SurveillanceLayout.Load(_path, 2, 2);
+
+				for (int x = 0; x < 2; x++)
+					for (int y = 0; y < 2; y++)
+						Assert.Equal(loaded.SLOT_EMPTY, loaded.GetSlot(x, y));
 			}
-
-			SurveillanceLayout loaded = SurveillanceLayout.Load(_path, 2, 2);
-
-			for (int x = 0; x < 2; x++)
-				for (int y = 0; y < 2; y++)
-					Assert.Equal(loaded.SLOT_EMPTY, loaded.GetSlot(x, y));
 			File.Delete(_path);
 		}
 	}
