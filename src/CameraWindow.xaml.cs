@@ -62,7 +62,7 @@ namespace HipEye2
 			{
 				// A function of 0 means the button slot is unused; numbering counts only the
 				// buttons actually shown, so the third visible button is "Button 3".
-				if (s._function != 0)
+				if (s._function != ButtonSettings.HIDE)
 				{
 					string name = s._name != "" ? s._name : "Button " + (numButtons+1);
 					Button button = new Button();
@@ -306,16 +306,16 @@ namespace HipEye2
 			List<Uri> requestList = new List<Uri>();
 			switch (function)
 			{
-				case 1:
+				case ButtonSettings.SWITCH1:
 					requestList.Add(RequestUri_Switch(1));
 					break;
-				case 2:
+				case ButtonSettings.SWITCH2:
 					requestList.Add(RequestUri_Switch(2));
 					break;
-				case 3:
+				case ButtonSettings.SWITCH3:
 					requestList.Add(RequestUri_Switch(3));
 					break;
-				case 4:
+				case ButtonSettings.SWITCH4:
 					requestList.Add(RequestUri_Switch(4));
 					break;
 			}

@@ -121,7 +121,7 @@ namespace HipEye2
 			if (settingsData == null)									// XML load failed 
 				settingsData = LoadDefault();							// try loading the default settings 
 				
-			if (settingsData.buttonSettings == null || settingsData.buttonSettings.Length != 4)
+			if (settingsData.buttonSettings == null || settingsData.buttonSettings.Length != NUMBER_OF_BUTTONS)
 				settingsData.buttonSettings = new ButtonSettings[NUMBER_OF_BUTTONS];
 			
 			for (int i = 0; i < settingsData.buttonSettings.Length; i ++)

@@ -752,13 +752,13 @@ namespace HipEye2 {
                 int slotsY = System.Convert.ToInt32( textboxSlotsY.Text );
                 
                 //its size MUST BE between 1x1 and 10x10
-                if( slotsX < 1 || slotsY < 1 || slotsX > 10 || slotsY > 10) { 
+                if( slotsX < 1 || slotsY < 1 || slotsX > MONITORING_WINDOW_MAX_SLOTS_X || slotsY > MONITORING_WINDOW_MAX_SLOTS_Y) { 
                     throw new System.Exception();
                 }
                 settings.monitoringSlotsX = slotsX;
                 settings.monitoringSlotsY = slotsY;
             } catch (System.Exception) {
-                System.Windows.MessageBox.Show( "You have entered an invalid number of slots. For each dimension, enter an integer number between " + 1 + " and " + 10 + ".", "Invalid input", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning );
+                System.Windows.MessageBox.Show( "You have entered an invalid number of slots. For each dimension, enter an integer number between " + 1 + " and " + MONITORING_WINDOW_MAX_SLOTS_X + ".", "Invalid input", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning );
                 ok = false;
             }
             
