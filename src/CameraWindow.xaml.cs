@@ -158,8 +158,8 @@ namespace HipEye2
 		{
 			// The frame is sized to resolution times zoom, e.g. 320x240 at zoom 2 gives 640x480,
 			// and the image fills it.
-			CameraWindow_ImageFrame.Width = _settings.resolutionX * (double)_settings.zoom;
-			CameraWindow_ImageFrame.Height = _settings.resolutionY * (double)_settings.zoom;
+			CameraWindow_ImageFrame.Width = _settings.resolutionX * _settings.zoom;
+			CameraWindow_ImageFrame.Height = _settings.resolutionY * _settings.zoom;
 
 			cameraWindow.Title = (_cameraSettings._name == "" ? "Camera" : _cameraSettings._name)
 				+ " - " + _cameraSettings._address + " (" + _settings.resolutionX + "x" + _settings.resolutionY + ")";
@@ -302,9 +302,8 @@ namespace HipEye2
 		{
 			ButtonSettings s = (ButtonSettings)((Button)sender).Tag;
 
-			int function = s._function;
 			List<Uri> requestList = new List<Uri>();
-			switch (function)
+			switch (s._function)
 			{
 				case ButtonSettings.SWITCH1:
 					requestList.Add(RequestUri_Switch(1));
@@ -383,7 +382,7 @@ namespace HipEye2
 		{
 			try
 			{
-				WebResponse res = req.GetResponse();
+				req.GetResponse();
 			}
 			catch (WebException)
 			{

@@ -166,28 +166,28 @@ namespace HipEye2
 				// Header 1: Select
 				MenuItem slotSelectedHeader = new MenuItem();
 				slotSelectedHeader.Header = "Select";
-				slotSelectedHeader.Icon = (System.Windows.Controls.Image)FindResource("rImageCamera");
+				slotSelectedHeader.Icon = FindResource("rImageCamera");
 
 				// Button 1
 				MenuItem watchCamera = new MenuItem();
 				watchCamera.Header = "Watch this camera";
 				watchCamera.Tag = tag;
 				watchCamera.Click += MonitoringWindow_Click_WatchCamera;
-				watchCamera.Icon = (System.Windows.Controls.Image)FindResource("rImageWatch");
+				watchCamera.Icon = FindResource("rImageWatch");
 
 				// Button 2
 				MenuItem unselect = new MenuItem();
 				unselect.Header = "None";
 				unselect.Tag = tag;
 				unselect.Click += MonitoringWindow_Click_RemoveCamera;
-				unselect.Icon = (System.Windows.Controls.Image)FindResource("rImageClose");
+				unselect.Icon = FindResource("rImageClose");
 
 				// Button 3
 				MenuItem copyToClipboard = new MenuItem();
 				copyToClipboard.Header = "Copy to clipboard";
 				copyToClipboard.Tag = tag;
 				copyToClipboard.Click += MonitoringWindow_Click_CopyToClipboard;
-				copyToClipboard.Icon = (System.Windows.Controls.Image)FindResource("rImageClipboard");
+				copyToClipboard.Icon = FindResource("rImageClipboard");
 
 				contextMenu.Items.Add(slotSelectedHeader);
 				contextMenu.Items.Add(new Separator());

@@ -181,9 +181,7 @@ namespace HipEye2
 				XmlSerializer xml    = new XmlSerializer(typeof(SettingsData));
 				using (TextReader reader = new StreamReader(path))
 				{
-					SettingsData  data   = (SettingsData)xml.Deserialize(reader);
-				
-					return data;
+					return (SettingsData)xml.Deserialize(reader);
 				}
 			}
 			catch (Exception)

@@ -153,8 +153,7 @@ namespace HipEye2
 	            XmlSerializer serializer = new XmlSerializer(typeof(SurveillanceLayoutData));
 				using (TextReader reader = new StreamReader(path))
 				{
-					SurveillanceLayoutData o = (SurveillanceLayoutData)serializer.Deserialize(reader);
-					return o;
+					return (SurveillanceLayoutData)serializer.Deserialize(reader);
 				}
 			}
 			catch (Exception)
