@@ -223,13 +223,13 @@ namespace HipEye2
 				}
 				name = "Show " + name;
 
-				MenuItem camera1 = new MenuItem();
-				camera1.Header = name;
-				camera1.Click += MonitoringWindow_Click_Camera;
+				MenuItem cameraItem = new MenuItem();
+				cameraItem.Header = name;
+				cameraItem.Click += MonitoringWindow_Click_Camera;
 				// The camera index and the slot position travel together in the tag for the click
 				// handler.
-				camera1.Tag = new Pair(i, tag);
-				items.Add(camera1);
+				cameraItem.Tag = new Pair(i, tag);
+				items.Add(cameraItem);
 			}
 
 			MenuItem configure = new MenuItem();

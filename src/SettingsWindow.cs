@@ -318,18 +318,18 @@ namespace HipEye2 {
             }
             
             // Retrieve button icons from the helper class
-            System.Windows.Media.ImageSource image1 = ButtonIcons.GetIcon( ButtonIcons.Unlock );
-            System.Windows.Media.ImageSource image2 = ButtonIcons.GetIcon( ButtonIcons.Light );
+            System.Windows.Media.ImageSource unlockIcon = ButtonIcons.GetIcon( ButtonIcons.Unlock );
+            System.Windows.Media.ImageSource lightIcon = ButtonIcons.GetIcon( ButtonIcons.Light );
             
-            imageUnlock1.Source= image1;
-            imageUnlock2.Source = image1;
-            imageUnlock3.Source = image1;
-            imageUnlock4.Source = image1;
+            imageUnlock1.Source= unlockIcon;
+            imageUnlock2.Source = unlockIcon;
+            imageUnlock3.Source = unlockIcon;
+            imageUnlock4.Source = unlockIcon;
             
-            imageLight1.Source = image2;
-            imageLight2.Source = image2;
-            imageLight3.Source = image2;
-            imageLight4.Source = image2;
+            imageLight1.Source = lightIcon;
+            imageLight2.Source = lightIcon;
+            imageLight3.Source = lightIcon;
+            imageLight4.Source = lightIcon;
             
             // The combo box index is used directly as the stored icon number, so item order in
             // each icon combo box defines the meaning of _icon.
@@ -442,41 +442,41 @@ namespace HipEye2 {
             cameraLabel.Content = "Camera #" + ((num+1) < 10 ? "0" : "" ) + ( num + 1 );
             cameraLabel.Margin = new System.Windows.Thickness(5);
             
-            System.Windows.Controls.TextBox textBox1 = new System.Windows.Controls.TextBox();
-            textBox1.Width = 150;
-            textBox1.Margin = new System.Windows.Thickness(5);
-            textBox1.Text = camera._address;
-            textBox1.ToolTip = "Address of remote camera";
+            System.Windows.Controls.TextBox addressBox = new System.Windows.Controls.TextBox();
+            addressBox.Width = 150;
+            addressBox.Margin = new System.Windows.Thickness(5);
+            addressBox.Text = camera._address;
+            addressBox.ToolTip = "Address of remote camera";
             
-            System.Windows.Controls.TextBox textBox2 = new System.Windows.Controls.TextBox();
-            textBox2.Width = 150;
-            textBox2.Margin = new System.Windows.Thickness(5);
-            textBox2.Text = camera._name;
-            textBox2.ToolTip = "Custom name";
+            System.Windows.Controls.TextBox nameBox = new System.Windows.Controls.TextBox();
+            nameBox.Width = 150;
+            nameBox.Margin = new System.Windows.Thickness(5);
+            nameBox.Text = camera._name;
+            nameBox.ToolTip = "Custom name";
 
             // Reuse existing images in XAML through Dictionary Resources, since they are there already
             
-            System.Windows.Controls.Image image1 = new System.Windows.Controls.Image();
-            image1.Source = (this.FindResource("rImageDelete") as System.Windows.Controls.Image).Source;
-            image1.Width=16;
+            System.Windows.Controls.Image deleteImage = new System.Windows.Controls.Image();
+            deleteImage.Source = (this.FindResource("rImageDelete") as System.Windows.Controls.Image).Source;
+            deleteImage.Width=16;
             // Two handlers run on the delete image. MouseLeftButtonDown is not among the events
             // registered in InitializeOnChangeHandlers, so a removal would not mark the window
             // dirty without the second one.
-            image1.MouseLeftButtonDown  += new System.Windows.Input.MouseButtonEventHandler(ButtonRemoveCamera_Click);
-            image1.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(SettingsWindow_OnChange);
-            image1.Margin = new System.Windows.Thickness(20,5,20,5);
+            deleteImage.MouseLeftButtonDown  += new System.Windows.Input.MouseButtonEventHandler(ButtonRemoveCamera_Click);
+            deleteImage.MouseLeftButtonDown += new System.Windows.Input.MouseButtonEventHandler(SettingsWindow_OnChange);
+            deleteImage.Margin = new System.Windows.Thickness(20,5,20,5);
             // Tag holds the row index. The click handlers cast it back to int and add
             // ListOfCameras_StartIndex to find this row's panel.
-            image1.Tag = num;
-            image1.ToolTip = "Remove this camera from the list";
+            deleteImage.Tag = num;
+            deleteImage.ToolTip = "Remove this camera from the list";
             
-            System.Windows.Controls.Image image2 = new System.Windows.Controls.Image();
-            image2.Source = (this.FindResource("rImageSearch") as System.Windows.Controls.Image).Source;
-            image2.Width=16;
-            image2.MouseLeftButtonDown  += new System.Windows.Input.MouseButtonEventHandler(ButtonFindCameras_Click);
-            image2.Margin = new System.Windows.Thickness(20,5,20,5);
-            image2.Tag = num;
-            image2.ToolTip = "Search for remote cameras";
+            System.Windows.Controls.Image searchImage = new System.Windows.Controls.Image();
+            searchImage.Source = (this.FindResource("rImageSearch") as System.Windows.Controls.Image).Source;
+            searchImage.Width=16;
+            searchImage.MouseLeftButtonDown  += new System.Windows.Input.MouseButtonEventHandler(ButtonFindCameras_Click);
+            searchImage.Margin = new System.Windows.Thickness(20,5,20,5);
+            searchImage.Tag = num;
+            searchImage.ToolTip = "Search for remote cameras";
             
             
             System.Windows.Controls.CheckBox checkbox = new System.Windows.Controls.CheckBox();
@@ -488,11 +488,11 @@ namespace HipEye2 {
 
             // ORDER MATTERS! This will add the contents of the StackPanel to the XAML form
             cameraPanel.Children.Add(cameraLabel);
-            cameraPanel.Children.Add(textBox1);
-            cameraPanel.Children.Add(textBox2);
+            cameraPanel.Children.Add(addressBox);
+            cameraPanel.Children.Add(nameBox);
             cameraPanel.Children.Add(checkbox);
-            cameraPanel.Children.Add(image2);
-            cameraPanel.Children.Add(image1);
+            cameraPanel.Children.Add(searchImage);
+            cameraPanel.Children.Add(deleteImage);
             
             return cameraPanel;
         }
